@@ -54,7 +54,7 @@ namespace TortaRix.Selfie.Tools
             var outputAspectRatio = (float)Screen.width / Screen.height;
             var tanHalfFov = 1.0f;
 
-            if (FaceTracker.instance.fitMode == TrackerSourceFitMode.Fit)
+            if (FaceTracker.instance.fitMode == FitMode.AspectFit)
             {
                 if (outputAspectRatio > frameAspectRatio)
                 {

@@ -13,6 +13,14 @@ namespace TortaRix.Selfie.Tools
         public class FaceTrackerUpdatedEvent : UnityEvent<FaceTracker> { }
         public class FaceDetectedEvent : UnityEvent<bool> { }
         /// <summary>
+        /// Event ids for the native texture update function issued as a plugin event.
+        /// </summary>
+        internal enum RenderEvent
+        {
+            UpdateTextureBegin,
+            UpdateTextureBegin_Metal,
+        }
+        /// <summary>
         /// The three update events fire in before, main, after order every tracked frame, so
         /// listeners can stage work around the main consumers.
         /// </summary>
