@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using TortaRix.Selfie.Tools;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace TortaRix.Selfie.Example
 {
@@ -12,6 +13,11 @@ namespace TortaRix.Selfie.Example
     /// </summary>
     static class Program
     {
+        static AnimatorControllerParameter Parameter(string name, AnimatorControllerParameterType type)
+        {
+            return new AnimatorControllerParameter { name = name, type = type };
+        }
+
         static void Main(string[] args)
         {
             int frames = args.Length > 0 ? int.Parse(args[0]) : 8;
@@ -21,10 +27,49 @@ namespace TortaRix.Selfie.Example
             var tracker = FaceTracker.instance;
             tracker.OnFaceDetected.AddListener(detected => Console.WriteLine("  OnFaceDetected: " + detected));
 
+            var head = new GameObject("Head", typeof(MotionLink));
+            var nose = new GameObject("Nose", typeof(MotionLink));
+            nose.GetComponent<MotionLink>().motionParent = MotionLink.MotionParent.NoseTip;
+
+            var avatar = new GameObject("Avatar", typeof(Animator), typeof(AnimatorLink), typeof(AnimationEventTrigger));
+            var animator = avatar.GetComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController
+            {
+                parameters = new[]
+                {
+                    Parameter("Head Detected", AnimatorControllerParameterType.Bool),
+                    Parameter("Rotation Z", AnimatorControllerParameterType.Float),
+                    Parameter("Mouth Open", AnimatorControllerParameterType.Float),
+                    Parameter("Smile", AnimatorControllerParameterType.Float),
+                    Parameter("Blink", AnimatorControllerParameterType.Trigger),
+                }
+            };
+
+            var mainCamera = new GameObject("Main Camera", typeof(CameraLink), typeof(WebCamRenderer));
+            var background = new GameObject("Background", typeof(WebCamRenderer));
+
+            var face = new GameObject("Face", typeof(FaceMeshLink), typeof(FaceMeshTextureLink));
+            face.GetComponent<FaceMeshLink>().fillMouth = true;
+            face.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Unlit/Texture"));
+
+            var lighting = new GameObject("Lighting", typeof(FaceBasedLighting));
+
+            var eye = new GameObject("Eye", typeof(LookAt));
+            eye.transform.position = new Vector3(0f, 0f, -1f);
+            eye.GetComponent<LookAt>().target = head.transform;
+            eye.GetComponent<LookAt>().speed = 2f;
+
+            var delayed = new AnimatorEvent { eventDelay = 0.1f };
+            delayed.onEvent.AddListener(() => Console.WriteLine("  DelayedAnimatorEvent: fired at " + Time.time.ToString("F3") + " s"));
+            DelayedAnimatorEvent.DelayedTriggerEvent(delayed);
+
             for (int frame = 1; frame <= frames; frame++)
             {
                 Console.WriteLine("frame " + frame);
+                if (frame == 2)
+                    avatar.SendMessage("OnAnimationEvent", "Blink");
                 EngineLoop.RunFrames(1);
+
                 Console.WriteLine("  tracker: initialized " + (tracker.trackingSource != null) + ", status " + tracker.trackerStatus
                     + ", translation " + tracker.translation + ", rotation " + tracker.rotation + ", camera focus " + tracker.cameraFocus);
                 var units = tracker.actionUnitManager.actionUnits;
@@ -32,6 +77,29 @@ namespace TortaRix.Selfie.Example
                     Console.WriteLine("  action units 4, 6, 12, 18: " + string.Join(", ", new[] { 4, 6, 12, 18 }.Select(i => units[i].normalizedValue.ToString("F3"))));
                 if (tracker.faceMesh.vertices != null)
                     Console.WriteLine("  face mesh: " + tracker.faceMesh.vertices.Length + " vertices, " + tracker.faceMesh.triangles.Length / 3 + " triangles");
+
+                Console.WriteLine("  MotionLink: head " + head.transform.position + " " + head.transform.rotation.eulerAngles + ", nose tip " + nose.transform.position);
+                Console.WriteLine("  AnimatorLink: Head Detected " + animator.GetBool("Head Detected") + ", Rotation Z " + animator.GetFloat("Rotation Z").ToString("F3")
+                    + ", Mouth Open " + animator.GetFloat("Mouth Open").ToString("F3") + ", Smile " + animator.GetFloat("Smile").ToString("F3"));
+                Console.WriteLine("  AnimationEventTrigger: Blink " + animator.GetBool("Blink"));
+                Console.WriteLine("  CameraLink: field of view " + mainCamera.GetComponent<Camera>().fieldOfView.ToString("F3"));
+                var mesh = face.GetComponent<FaceMeshLink>().mesh;
+                if (mesh != null)
+                    Console.WriteLine("  FaceMeshLink: " + mesh.vertices.Length + " vertices, " + mesh.triangles.Length / 3 + " triangles, uv2[180] " + mesh.uv2[180]);
+                var texture = face.GetComponent<MeshRenderer>().material.mainTexture as Texture2D;
+                if (texture != null)
+                    Console.WriteLine("  FaceMeshTextureLink: " + texture.width + "x" + texture.height + ", centre pixel " + texture.GetPixel(texture.width / 2, texture.height / 2));
+                var light = GameObject.Find("US_DirectionalLight");
+                Console.WriteLine("  FaceBasedLighting: light " + (light != null ? light.transform.rotation.eulerAngles + " " + light.GetComponent<Light>().color : "none")
+                    + ", ambient " + RenderSettings.ambientLight);
+                foreach (var renderer in new[] { mainCamera, background })
+                {
+                    var buffers = renderer.GetComponent<Camera>().GetCommandBuffers(CameraEvent.BeforeForwardOpaque);
+                    var blit = Graphics.calls.FirstOrDefault(c => c.target is BuiltinRenderTextureType && buffers.Length > 0);
+                    Console.WriteLine("  WebCamRenderer on " + renderer.name + ": " + buffers.Length + " command buffer(s)"
+                        + (blit != null ? ", _Size " + blit.material.GetVector("_Size") + ", COLOR_SWIZZLE " + blit.material.IsKeywordEnabled("COLOR_SWIZZLE") : ""));
+                }
+                Console.WriteLine("  LookAt: eye forward " + eye.transform.forward);
             }
 
             EngineLoop.Quit();

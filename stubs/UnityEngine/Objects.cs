@@ -67,6 +67,8 @@ namespace UnityEngine
 
         public bool activeSelf { get { return !m_Destroyed; } }
 
+        public static GameObject Find(string name) { return EngineLoop.Find(name); }
+
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
         /// <summary>
