@@ -18,6 +18,22 @@ namespace TortaRix.Selfie.Example
             return new AnimatorControllerParameter { name = name, type = type };
         }
 
+        /// <summary>
+        /// The passes this frame ran with a material, as "pass (source size -> target size)".
+        /// </summary>
+        static string Passes(Material material)
+        {
+            return string.Join(", ", Graphics.calls.Where(c => c.material == material && material != null).Select(c => c.pass + " ("
+                + (c.source == null ? "none" : c.source.width + "x" + c.source.height) + " -> "
+                + (c.target is RenderTexture ? ((RenderTexture)c.target).width + "x" + ((RenderTexture)c.target).height : "screen") + ")"));
+        }
+
+        static Material EffectMaterial(string shaderName)
+        {
+            var call = Graphics.calls.FirstOrDefault(c => c.material != null && c.material.shader.name == shaderName);
+            return call == null ? null : call.material;
+        }
+
         static void Main(string[] args)
         {
             int frames = args.Length > 0 ? int.Parse(args[0]) : 8;
@@ -51,6 +67,31 @@ namespace TortaRix.Selfie.Example
             var face = new GameObject("Face", typeof(FaceMeshLink), typeof(FaceMeshTextureLink));
             face.GetComponent<FaceMeshLink>().fillMouth = true;
             face.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Unlit/Texture"));
+
+            // Image effects on the main camera, run in this order after its command buffers.
+            var colorCurves = mainCamera.AddComponent<ColorCorrectionCurves>();
+            colorCurves.saturation = 0.8f;
+            mainCamera.AddComponent<DistortEffect>();
+            foreach (var (x, depth) in new[] { (0.3f, 1f), (-0.3f, 0f) })
+            {
+                var point = new GameObject("Distort Point", typeof(DistortControlPoint)).GetComponent<DistortControlPoint>();
+                point.transform.position = new Vector3(x, 0f, 2f);
+                point.Depth = depth;
+                point.Strength = 1.5f;
+                point.DirectionStrength = 0.5f;
+                point.DirectionTarget = head.transform;
+            }
+            var beauty = mainCamera.AddComponent<BeautyFilter>();
+            beauty.faceMeshLink = face.GetComponent<FaceMeshLink>();
+            beauty.blurShader = new Shader("Hidden/TortaRix/Selfie/Blur");
+            beauty.effectShader = new Shader("Hidden/TortaRix/Selfie/BeautyFilter");
+            beauty.maskShader = new Shader("Hidden/TortaRix/Selfie/FaceMask");
+            var backgroundBlur = mainCamera.AddComponent<SelectiveBackgroundBlur>();
+            backgroundBlur.faceMeshLink = face.GetComponent<FaceMeshLink>();
+            backgroundBlur.effectShader = new Shader("Hidden/TortaRix/Selfie/SelectiveBlur");
+            backgroundBlur.maskShader = new Shader("Hidden/TortaRix/Selfie/FaceMask");
+            var customEffect = mainCamera.AddComponent<TortaRix.Tools.CustomImageEffect>();
+            customEffect.material = new Material(new Shader("Hidden/TortaRix/Selfie/Sepia"));
 
             var lighting = new GameObject("Lighting", typeof(FaceBasedLighting));
 
@@ -100,6 +141,26 @@ namespace TortaRix.Selfie.Example
                         + (blit != null ? ", _Size " + blit.material.GetVector("_Size") + ", COLOR_SWIZZLE " + blit.material.IsKeywordEnabled("COLOR_SWIZZLE") : ""));
                 }
                 Console.WriteLine("  LookAt: eye forward " + eye.transform.forward);
+
+                var curves = EffectMaterial("Hidden/Unlit/TortaRix/Selfie/ColorCorrectionCurves");
+                if (curves != null)
+                {
+                    var lookup = (Texture2D)curves.GetTexture("_RgbTex");
+                    Console.WriteLine("  ColorCorrectionCurves: _Saturation " + curves.GetFloat("_Saturation") + ", _RgbTex " + lookup.width + "x" + lookup.height
+                        + ", red row at 64, 128, 192: " + string.Join(", ", new[] { 64, 128, 192 }.Select(i => lookup.GetPixel(i, 0).r.ToString("F3"))) + ", passes " + Passes(curves));
+                }
+                var distort = EffectMaterial("Hidden/Unlit/TortaRix/Selfie/DistortImageEffect");
+                if (distort != null)
+                    Console.WriteLine("  DistortEffect: _NumDistortPoints " + distort.GetFloat("_NumDistortPoints") + ", _AspectRatio " + distort.GetFloat("_AspectRatio").ToString("F3")
+                        + ", _DrRadius0/1/2 " + string.Join("/", Enumerable.Range(0, 3).Select(i => distort.GetFloat("_DrRadius" + i).ToString("F3")))
+                        + ", _DrStrength0 " + distort.GetFloat("_DrStrength0") + ", _DrCenter01 " + distort.GetVector("_DrCenter01")
+                        + ", _DrCurrentDirection01 " + distort.GetVector("_DrCurrentDirection01") + ", passes " + Passes(distort));
+                Console.WriteLine("  BeautyFilter: " + (beauty.material.HasProperty("_Intensity") ? "_Intensity " + beauty.material.GetFloat("_Intensity")
+                    + ", _MaskContrastBoost " + beauty.material.GetFloat("_MaskContrastBoost") + ", effect passes " + Passes(beauty.material)
+                    + ", blur passes " + Passes(beauty.blurMaterial) : "copied through") + ", temporaries held " + RenderTexture.activeTemporaryCount);
+                Console.WriteLine("  SelectiveBackgroundBlur: face mask drawn " + Graphics.calls.Any(c => c.kind == "DrawMeshNow")
+                    + ", _BlurTexelSize " + backgroundBlur.material.GetVector("_BlurTexelSize") + ", passes " + Passes(backgroundBlur.material));
+                Console.WriteLine("  CustomImageEffect: passes " + Passes(customEffect.material));
             }
 
             EngineLoop.Quit();

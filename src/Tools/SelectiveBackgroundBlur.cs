@@ -18,7 +18,7 @@ namespace TortaRix.Selfie.Tools
 		/// The value is a shift count, so 1 halves each side and 2 quarters it.
 		/// </summary>
 		[Range(1, 4)]
-		public int downsampleFactor = 16;
+		public int downsampleFactor = 1;
 
 		private RenderTexture[] m_BlurBuffers = new RenderTexture[2];
 

@@ -33,7 +33,10 @@ namespace UnityEngine
         /// </summary>
         public Shader(string name) { this.name = name; }
 
-        public bool isSupported { get { return true; } }
+        /// <summary>
+        /// The setter is stand-in only: tests make a shader the device can't run.
+        /// </summary>
+        public bool isSupported { get; set; } = true;
 
         /// <summary>
         /// Finds a shader by the name declared in a .shader file under Application.dataPath.
