@@ -65,8 +65,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public bool activeSelf { get { return !m_Destroyed; } }
-
         public static GameObject Find(string name) { return EngineLoop.Find(name); }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -192,8 +190,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
-
         public Vector3 position
         {
             get { return m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition); }
@@ -222,9 +218,9 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 TransformPoint(Vector3 point) { return position + rotation * Vector3.Scale(lossyScale, point); }
+        Vector3 TransformPoint(Vector3 point) { return position + rotation * Vector3.Scale(lossyScale, point); }
 
-        public Vector3 InverseTransformPoint(Vector3 point)
+        Vector3 InverseTransformPoint(Vector3 point)
         {
             var local = Quaternion.Inverse(rotation) * (point - position);
             var scale = lossyScale;

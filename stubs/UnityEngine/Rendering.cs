@@ -81,11 +81,6 @@ namespace UnityEngine
 
         public Shader shader { get; }
 
-        /// <summary>
-        /// The last pass made active with SetPass; stand-in only, for tests.
-        /// </summary>
-        public int activePass { get; private set; } = -1;
-
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
@@ -112,11 +107,7 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
 
-        public bool SetPass(int pass)
-        {
-            activePass = pass;
-            return true;
-        }
+        public bool SetPass(int pass) { return true; }
     }
 
     /// <summary>
@@ -209,14 +200,15 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float depth { get; set; }
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
+        const float kNearClipPlane = 0.3f;
+        const float kFarClipPlane = 1000f;
+
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
         public float aspect { get { return (float)Screen.width / Screen.height; } }
 
-        public Matrix4x4 projectionMatrix { get { return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane); } }
+        public Matrix4x4 projectionMatrix { get { return Matrix4x4.Perspective(fieldOfView, aspect, kNearClipPlane, kFarClipPlane); } }
 
         /// <summary>
         /// The view matrix in OpenGL convention: camera space looks down -Z.

@@ -57,13 +57,10 @@ namespace UnityEngine
             Resize(width, height, textureFormat, mipChain);
         }
 
-        public TextureFormat format { get; private set; }
-
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             this.width = width;
             this.height = height;
-            this.format = format;
             m_Pixels = new Color[width * height];
             return true;
         }
