@@ -136,7 +136,7 @@ namespace TortaRix.Selfie.Example
                 foreach (var renderer in new[] { mainCamera, background })
                 {
                     var buffers = renderer.GetComponent<Camera>().GetCommandBuffers(CameraEvent.BeforeForwardOpaque);
-                    var blit = Graphics.calls.FirstOrDefault(c => c.target is BuiltinRenderTextureType && buffers.Length > 0);
+                    var blit = buffers.Length > 0 ? Graphics.calls.FirstOrDefault(c => c.target is BuiltinRenderTextureType) : null;
                     Console.WriteLine("  WebCamRenderer on " + renderer.name + ": " + buffers.Length + " command buffer(s)"
                         + (blit != null ? ", _Size " + blit.material.GetVector("_Size") + ", COLOR_SWIZZLE " + blit.material.IsKeywordEnabled("COLOR_SWIZZLE") : ""));
                 }
