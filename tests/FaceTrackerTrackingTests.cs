@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using TortaRix.Selfie.Internal;
 using TortaRix.Selfie.Tools;
 using UnityEngine;
@@ -49,11 +50,18 @@ namespace TortaRix.Selfie.Tests
         }
 
         [Fact]
-        public void TracksTheEngineWebcamOnWindows()
+        public void TracksTheEngineWebcamOnWindowsWithTheNativeCamerasPose()
         {
+            var poses = new List<Vector3>[] { new List<Vector3>(), new List<Vector3>() };
+            using (var scene = new EngineScene())
+            {
+                scene.Tracker.OnFaceTrackerUpdated.AddListener(t => poses[0].AddRange(new[] { t.translation, t.rotation }));
+                EngineLoop.RunFrames(4);
+            }
             using (var scene = new EngineScene(platform: RuntimePlatform.WindowsPlayer))
             {
                 var detections = new List<bool>();
+                scene.Tracker.OnFaceTrackerUpdated.AddListener(t => poses[1].AddRange(new[] { t.translation, t.rotation }));
                 var statuses = Track(scene, 6, detections);
 
                 Assert.IsType<UnityWebCamTracking>(scene.Tracker.trackingSource);
@@ -61,6 +69,10 @@ namespace TortaRix.Selfie.Tests
                 Assert.Equal(TrackerStatus.Ok, statuses[5]);
                 Assert.Equal(new[] { true, false, true }, detections);
             }
+            // The engine's webcam gives rows bottom to top; up is still up, so y and the roll agree.
+            Assert.Equal(8, poses[0].Count);
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(0f, Vector3.Distance(poses[0][i], poses[1][i]), 3);
         }
 
         [Fact]
@@ -181,11 +193,19 @@ namespace TortaRix.Selfie.Tests
             }
             Assert.Equal(new[] { 0f, 1f, 0f }, manager.actionUnits.Select(u => u.normalizedValue));
 
-            using (var scene = new EngineScene())
+            // A face, then a dim wall of one colour.
+            var frames = Directory.CreateTempSubdirectory().FullName;
+            File.Copy(Path.Combine(EngineScene.Frames, "frame01.ppm"), Path.Combine(frames, "frame01.ppm"));
+            File.WriteAllBytes(Path.Combine(frames, "frame02.ppm"), Encoding.ASCII.GetBytes("P6 64 48 255\n").Concat(Enumerable.Repeat(new byte[] { 40, 40, 40 }, 64 * 48).SelectMany(b => b)).ToArray());
+            using (var scene = new EngineScene(frames: frames))
             {
-                EngineLoop.RunFrames(4);
+                var detections = new List<bool>();
+                scene.Tracker.OnFaceDetected.AddListener(detections.Add);
+                EngineLoop.RunFrames(1);
                 Assert.Contains(scene.Tracker.actionUnitManager.actionUnits, u => u.normalizedValue > 0f);
                 EngineLoop.RunFrames(1);
+                Assert.Equal(TrackerStatus.Off, scene.Tracker.trackerStatus);
+                Assert.Equal(new[] { true, false }, detections);
                 Assert.All(scene.Tracker.actionUnitManager.actionUnits, u => Assert.Equal(0f, u.normalizedValue));
             }
         }

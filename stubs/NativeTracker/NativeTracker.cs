@@ -104,21 +104,24 @@ namespace NativeTracker
         }
 
         /// <summary>
-        /// The face is the pixels brighter than the frame's mean brightness (the mean of the three
-        /// colour bytes); found when they cover at least 1 % of the frame.
+        /// The face is the pixels brighter than the frame's mean brightness (the sum of the three
+        /// colour bytes, compared exactly, so a plain frame has none); found when they cover at
+        /// least 1 % of the frame. The rows come bottom to top from the engine's webcam, which
+        /// FaceTracker uses on Windows; the texture coordinates keep the buffer's row order.
         /// </summary>
         public int Track(IntPtr ptr, int width, int height)
         {
             int count = width * height;
             var bytes = new byte[count * 4];
             Marshal.Copy(ptr, bytes, 0, bytes.Length);
-            var brightness = new float[count];
-            double mean = 0;
+            var brightness = new int[count];
+            long total = 0;
             for (int i = 0; i < count; i++)
             {
-                brightness[i] = (bytes[i * 4] + bytes[i * 4 + 1] + bytes[i * 4 + 2]) / 3f;
-                mean += brightness[i] / count;
+                brightness[i] = bytes[i * 4] + bytes[i * 4 + 1] + bytes[i * 4 + 2];
+                total += brightness[i];
             }
+            bool bottomUp = Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.WindowsPlayer;
 
             var face = new bool[count];
             int area = 0, x0 = width, y0 = height, x1 = -1, y1 = -1;
@@ -126,7 +129,7 @@ namespace NativeTracker
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
-                    if (brightness[y * width + x] <= mean)
+                    if ((long)brightness[(bottomUp ? height - 1 - y : y) * width + x] * count <= total)
                         continue;
                     face[y * width + x] = true;
                     area++;
@@ -181,7 +184,7 @@ namespace NativeTracker
                     m_Vertices[v * 3 + 1] = (float)(cy - py) * metresPerPixel;
                     m_Vertices[v * 3 + 2] = kMeshDepth * (0.5f * (nx * nx + ny * ny) - 1f);
                     m_TexCoords[v * 2] = px / width;
-                    m_TexCoords[v * 2 + 1] = py / height;
+                    m_TexCoords[v * 2 + 1] = (bottomUp ? height - 1 - py : py) / height;
                 }
             return (int)TrackerStatus.Ok;
         }
