@@ -59,7 +59,7 @@ namespace TortaRix.Selfie.Tests
                 Assert.True(animator.GetBool("Head Detected"));
                 Assert.Equal(180f + scene.Tracker.rotation.y, animator.GetFloat("Rotation Y"));
                 Assert.Equal(units[4].normalizedValue, animator.GetFloat("Mouth Open"));
-                Assert.Equal((units[6].normalizedValue + units[18].normalizedValue) / 2f, animator.GetFloat("Smile"));
+                Assert.Equal((units[6].normalizedValue + units[16].normalizedValue) / 2f, animator.GetFloat("Smile"));
             }
         }
 

@@ -57,6 +57,14 @@ namespace TortaRix.Selfie.Tests
                 var blit = Graphics.calls.Single();
                 Assert.Null(blit.material);
                 Assert.Null(blit.target);
+
+                // A build without the shader: the lookup by name finds none.
+                var dataPath = Application.dataPath;
+                Application.dataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
+                curves.simpleColorCorrectionCurvesShader = null;
+                EngineLoop.RunFrames(1);
+                Application.dataPath = dataPath;
+                Assert.Null(Graphics.calls.Single().material);
             }
         }
 
@@ -134,6 +142,28 @@ namespace TortaRix.Selfie.Tests
             }
         }
 
+        [Fact]
+        public void DistortEffectWritesEachCamerasMaterialAndKeepsItsPointsWhenAnotherIsDestroyed()
+        {
+            using (new EngineScene())
+            {
+                var first = EffectCamera(typeof(DistortEffect));
+                EffectCamera(typeof(DistortEffect));
+                Point(new Vector3(0f, 0f, 2f), 1f, 1.5f);
+                EngineLoop.RunFrames(1);
+                var materials = Graphics.calls.Select(c => c.material).Distinct().ToArray();
+                Assert.Equal(2, materials.Length);
+                Assert.All(materials, m => Assert.Equal(1f, m.GetFloat("_NumDistortPoints")));
+                Assert.All(materials, m => Assert.Equal(0.5f, m.GetFloat("_DrStrength0")));
+
+                UnityEngine.Object.Destroy(first.gameObject);
+                EngineLoop.RunFrames(1);
+                var remaining = Graphics.calls.Single().material;
+                Assert.Equal(1f, remaining.GetFloat("_NumDistortPoints"));
+                Assert.NotEqual(0f, remaining.GetFloat("_DrRadius0"));
+            }
+        }
+
         static BeautyFilter Beauty(FaceMeshLink link)
         {
             var beauty = EffectCamera(typeof(BeautyFilter)).GetComponent<BeautyFilter>();
@@ -165,11 +195,16 @@ namespace TortaRix.Selfie.Tests
         }
 
         [Fact]
-        public void BeautyFilterCopiesTheFrameWhileTheFaceMeshIsMissing()
+        public void BeautyFilterCopiesTheFrameWhileTheFaceMeshOrItsShaderIsMissing()
         {
             using (new EngineScene(frames: ""))
             {
-                Beauty(new GameObject("Face", typeof(FaceMeshLink)).GetComponent<FaceMeshLink>());
+                var beauty = Beauty(new GameObject("Face", typeof(FaceMeshLink)).GetComponent<FaceMeshLink>());
+                EngineLoop.RunFrames(1);
+                Assert.Null(Graphics.calls.Single().material);
+
+                beauty.faceMeshLink = null;
+                beauty.effectShader = null;
                 EngineLoop.RunFrames(1);
                 Assert.Null(Graphics.calls.Single().material);
             }
@@ -197,7 +232,9 @@ namespace TortaRix.Selfie.Tests
                 var draw = Graphics.calls.Single(c => c.kind == "DrawMeshNow");
                 Assert.Same(blur.faceMeshLink.mesh, draw.mesh);
                 Assert.Equal(mvp.ToString(), draw.matrix.ToString());
-                Assert.Equal(mvp.ToString(), blur.maskMaterial.GetMatrix("_MVP").ToString());
+                var bound = Graphics.calls.Single(c => c.kind == "SetPass");
+                Assert.Equal(mvp.ToString(), bound.material.GetMatrix("_MVP").ToString());
+                Assert.True(Graphics.calls.IndexOf(bound) < Graphics.calls.IndexOf(draw));
                 var passes = CallsWith(blur.material);
                 Assert.Equal(new[] { 0, 0, 0, 0, 1 }, passes.Select(c => c.pass));
                 Assert.All(passes.Take(4), c => Assert.Equal((width, height), (((RenderTexture)c.target).width, ((RenderTexture)c.target).height)));

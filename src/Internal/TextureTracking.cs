@@ -31,11 +31,12 @@ namespace TortaRix.Selfie.Internal
         }
 
         /// <summary>
-        /// Get pixel from the texture.
+        /// Get pixel from the buffer that the tracker reads, which Refresh turned 180 degrees, so
+        /// the tracker's UVs sample the pixel they were found at.
         /// </summary>
         /// <param name="color">Color of the pixel.</param>
-        /// <param name="x">X axis coordinate (left to right).</param>
-        /// <param name="y">Y axis coordinate (bottom to top).</param>
+        /// <param name="x">X axis coordinate (the texture's right to left).</param>
+        /// <param name="y">Y axis coordinate (the texture's top to bottom).</param>
         public void GetPixel(ref UnityEngine.Color color, int x, int y)
         {
             // Out-of-range coordinates leave color unchanged.

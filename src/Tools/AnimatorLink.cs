@@ -178,7 +178,7 @@ namespace TortaRix.Selfie.Tools
                                 .actionUnits[6]
                                 .normalizedValue +
                             tracker.actionUnitManager
-                                .actionUnits[18]
+                                .actionUnits[16]
                                 .normalizedValue) / 2f;
                 case TrackerParameters.MouthOpen:
                     return tracker.actionUnitManager

@@ -158,9 +158,9 @@ namespace TortaRix.Selfie.Tools
 		}
 		private void OnRenderImage(RenderTexture source, RenderTexture destination)
 		{
-			// A link whose mesh is null passes the image through unchanged. A null link does not
-			// take this path.
-			if (this.faceMeshLink != null && this.faceMeshLink.mesh == null)
+			// A link whose mesh is null, or a missing or unsupported effect or blur shader, passes
+			// the image through unchanged. A null link does not take this path.
+			if (this.faceMeshLink != null && this.faceMeshLink.mesh == null || this.material == null || this.blurMaterial == null)
 			{
 				Graphics.Blit(source, destination);
 				return;

@@ -58,7 +58,7 @@ namespace TortaRix.Selfie.Tools
 		}
 		public bool CheckResources()
 		{
-			if (!colorCurveShader.isSupported)
+			if (!colorCurveShader || !colorCurveShader.isSupported)
 			{
 				Debug.LogError("Color Cuver Shader is not supported!");
 				return false;

@@ -18,14 +18,14 @@ namespace TortaRix.Selfie.Tools
         private Camera m_Camera;
         private Material m_Material;
 
-        static bool s_Inited = false;
-        private static float[][] s_CachedValuesFloat = null;
-        private static Vector4[][] s_CachedValuesVector = null;
-        private static WeakReference[][] s_CachedValuesTexture = null;
+        bool m_Inited = false;
+        private float[][] m_CachedValuesFloat = null;
+        private Vector4[][] m_CachedValuesVector = null;
+        private WeakReference[][] m_CachedValuesTexture = null;
         private int m_ScreenWidth = 0;
         private int m_ScreenHeight = 0;
         private static int[][] s_FieldIds = null;
-        private static int s_NumDistortPointsSet = 0;
+        private int m_NumDistortPointsSet = 0;
 
         public static List<DistortControlPoint> controlPoints
         {
@@ -71,7 +71,7 @@ namespace TortaRix.Selfie.Tools
             }
         }
 
-        private static void Init()
+        private void Init()
         {
             // Radius, strength and curve texture are stored per point. Centre and direction are
             // packed two points per Vector4. For example, i = 3 uses even = 2 and the property
@@ -94,30 +94,30 @@ namespace TortaRix.Selfie.Tools
 
             // Caches start as NaN. NaN never compares equal, so the first write of each field
             // always reaches the material.
-            s_CachedValuesFloat = new float[MAX_DISTORT_POINTS][];
-            s_CachedValuesVector = new Vector4[MAX_DISTORT_POINTS][];
-            s_CachedValuesTexture = new WeakReference[MAX_DISTORT_POINTS][];
+            m_CachedValuesFloat = new float[MAX_DISTORT_POINTS][];
+            m_CachedValuesVector = new Vector4[MAX_DISTORT_POINTS][];
+            m_CachedValuesTexture = new WeakReference[MAX_DISTORT_POINTS][];
             for (var i = 0; i < MAX_DISTORT_POINTS; ++i)
             {
                 var fieldMax = Enum.GetValues(typeof (ShaderFields)).Length;
-                s_CachedValuesFloat[i] = new float[fieldMax];
-                s_CachedValuesVector[i] = new Vector4[fieldMax];
-                s_CachedValuesTexture[i] = new WeakReference[fieldMax];
+                m_CachedValuesFloat[i] = new float[fieldMax];
+                m_CachedValuesVector[i] = new Vector4[fieldMax];
+                m_CachedValuesTexture[i] = new WeakReference[fieldMax];
                 for (var j = 0; j < fieldMax; ++j)
                 {
-                    s_CachedValuesFloat[i][j] = Single.NaN;
-                    s_CachedValuesVector[i][j] = new Vector4(Single.NaN, Single.NaN, Single.NaN, Single.NaN);
+                    m_CachedValuesFloat[i][j] = Single.NaN;
+                    m_CachedValuesVector[i][j] = new Vector4(Single.NaN, Single.NaN, Single.NaN, Single.NaN);
                 }
             }
 
-            s_Inited = true;
+            m_Inited = true;
         }
 
-        private static int[][] fieldIds
+        private int[][] fieldIds
         {
             get
             {
-                if (!s_Inited)
+                if (!m_Inited)
                 {
                     Init();
                 }
@@ -131,11 +131,11 @@ namespace TortaRix.Selfie.Tools
         /// </summary>
         private void SetField(int i, ShaderFields field, float value)
         {
-            if (s_CachedValuesFloat[i][(int)field] == value)
+            if (m_CachedValuesFloat[i][(int)field] == value)
             {
                 return;
             }
-            s_CachedValuesFloat[i][(int)field] = value;
+            m_CachedValuesFloat[i][(int)field] = value;
             distortMaterial.SetFloat(fieldIds[i][(int)field], value);
         }
 
@@ -149,14 +149,14 @@ namespace TortaRix.Selfie.Tools
         /// </summary>
         private void SetField(int i, ShaderFields field, Vector4 value)
         {
-            if (Vec4Equals(s_CachedValuesVector[i][(int)field], value))
+            if (Vec4Equals(m_CachedValuesVector[i][(int)field], value))
             {
                 return;
             }
             var even = i - (i % 2);
             var odd = even + 1;
-            s_CachedValuesVector[even][(int)field] = value;
-            s_CachedValuesVector[odd][(int)field] = value;
+            m_CachedValuesVector[even][(int)field] = value;
+            m_CachedValuesVector[odd][(int)field] = value;
             distortMaterial.SetVector(fieldIds[i][(int)field], value);
         }
 
@@ -166,13 +166,13 @@ namespace TortaRix.Selfie.Tools
         /// </summary>
         private void SetField(int i, ShaderFields field, Texture value)
         {
-            if (null != s_CachedValuesTexture[i][(int)field]
-                && s_CachedValuesTexture[i][(int)field].IsAlive
-                && s_CachedValuesTexture[i][(int)field].Target as Texture == value)
+            if (null != m_CachedValuesTexture[i][(int)field]
+                && m_CachedValuesTexture[i][(int)field].IsAlive
+                && m_CachedValuesTexture[i][(int)field].Target as Texture == value)
             {
                 return;
             }
-            s_CachedValuesTexture[i][(int)field] = new WeakReference(value);
+            m_CachedValuesTexture[i][(int)field] = new WeakReference(value);
             distortMaterial.SetTexture(fieldIds[i][(int)field], value);
         }
 
@@ -198,7 +198,7 @@ namespace TortaRix.Selfie.Tools
                 return;
             }
 
-            if (!s_Inited)
+            if (!m_Inited)
             {
                 Init();
             }
@@ -211,10 +211,10 @@ namespace TortaRix.Selfie.Tools
                 m_ScreenHeight = Screen.height;
             }
 
-            if (s_NumDistortPointsSet != controlPoints.Count)
+            if (m_NumDistortPointsSet != controlPoints.Count)
             {
-                s_NumDistortPointsSet = controlPoints.Count;
-                distortMaterial.SetInt("_NumDistortPoints", s_NumDistortPointsSet);
+                m_NumDistortPointsSet = controlPoints.Count;
+                distortMaterial.SetInt("_NumDistortPoints", m_NumDistortPointsSet);
             }
 
             // Degrees-per-radian over the field of view. At 60 degrees this is about 0.955.
@@ -251,8 +251,8 @@ namespace TortaRix.Selfie.Tools
                 SetField(i, ShaderFields.CurveTex, point.CurveTexture);
 
                 // Starting from the cached pair keeps the partner point's half of the vector.
-                var drCenter = s_CachedValuesVector[i][(int)ShaderFields.DrCenter];
-                var drCurrentDirection = s_CachedValuesVector[i][(int)ShaderFields.DrCurrentDirection];
+                var drCenter = m_CachedValuesVector[i][(int)ShaderFields.DrCenter];
+                var drCurrentDirection = m_CachedValuesVector[i][(int)ShaderFields.DrCurrentDirection];
 
                 // Even points fill xy and odd points fill zw.
                 if (i % 2 == 0) // we cache per two so each set has i % 2 == 0
@@ -280,11 +280,12 @@ namespace TortaRix.Selfie.Tools
         }
 
         /// <summary>
-        /// The control point list is static, so this empties it for every instance.
+        /// The control point list is static and shared by every instance, so this only drops
+        /// points that no longer exist; enabled points stay for the other and later instances.
         /// </summary>
         void OnDestroy()
         {
-            s_ControlPoints.Clear();
+            s_ControlPoints.RemoveAll(point => point == null);
             if (distortMaterial != null)
             {
                 if (Application.isPlaying)
@@ -296,11 +297,11 @@ namespace TortaRix.Selfie.Tools
                     DestroyImmediate(distortMaterial);
                 }
             }
-            // Resetting these forces every field to be rewritten into the next material.
-            s_Inited = false;
+            // Resetting these forces every field to be rewritten into a new material.
+            m_Inited = false;
             m_ScreenWidth = 0;
             m_ScreenHeight = 0;
-            s_NumDistortPointsSet = 0;
+            m_NumDistortPointsSet = 0;
         }
 
         private static List<DistortControlPoint> s_ControlPoints = new List<DistortControlPoint>();

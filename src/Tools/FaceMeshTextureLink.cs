@@ -11,6 +11,8 @@ namespace TortaRix.Selfie.Tools
     {
         private Renderer m_Renderer;
 
+        private Material m_Material;
+
         private void Start()
         {
             m_Renderer = GetComponent<Renderer>();
@@ -38,8 +40,15 @@ namespace TortaRix.Selfie.Tools
                 return;
 
             // Accessing Renderer.material creates a per-renderer material instance, so the shared
-            // material asset is left unchanged.
-            m_Renderer.material.mainTexture = tracker.trackingSource.texture;
+            // material asset is left unchanged. The instance is destroyed with this component.
+            m_Material = m_Renderer.material;
+            m_Material.mainTexture = tracker.trackingSource.texture;
+        }
+
+        private void OnDestroy()
+        {
+            if (m_Material != null)
+                Destroy(m_Material);
         }
     }
 }

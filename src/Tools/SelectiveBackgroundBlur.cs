@@ -87,10 +87,11 @@ namespace TortaRix.Selfie.Tools
 			// stays all white.
 			if (FaceTracker.instance.trackerStatus == TrackerStatus.Ok && faceMeshLink.mesh != null)
 			{
-				maskMaterial.SetPass(0);
 				// Projection times view times the face transform maps mesh vertices to clip space.
 				Matrix4x4 mvp = camera_.projectionMatrix * camera_.worldToCameraMatrix * faceMeshLink.transform.localToWorldMatrix;
 				maskMaterial.SetMatrix("_MVP", mvp);
+				// The pass is bound after the matrix is set, so this draw uses this frame's matrix.
+				maskMaterial.SetPass(0);
 				Graphics.DrawMeshNow(faceMeshLink.mesh, mvp);
 			}
 			

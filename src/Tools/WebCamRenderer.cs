@@ -77,8 +77,11 @@ namespace TortaRix.Selfie.Tools
                 {
                     if (m_TrackerTextureBlitBuffer != null)
                     {
-                        // The old buffer is removed first so the camera never holds two blits.
+                        // The old buffer is removed and released first so the camera never holds two
+                        // blits and no native buffer is left behind.
                         m_Camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, m_TrackerTextureBlitBuffer);
+                        m_TrackerTextureBlitBuffer.Release();
+                        m_TrackerTextureBlitBuffer = null;
                     }
 
                     if (m_TrackerTexture != null)

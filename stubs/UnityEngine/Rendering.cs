@@ -107,7 +107,14 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
 
-        public bool SetPass(int pass) { return true; }
+        /// <summary>
+        /// Binds the pass for the draws that follow; the call keeps a copy of the properties bound.
+        /// </summary>
+        public bool SetPass(int pass)
+        {
+            Graphics.calls.Add(new Graphics.Call { kind = "SetPass", material = new Material(this), pass = pass });
+            return true;
+        }
     }
 
     /// <summary>
@@ -327,6 +334,8 @@ namespace UnityEngine.Rendering
         readonly List<Action> m_Commands = new List<Action>();
 
         public string name { get; set; }
+
+        public void Release() { m_Commands.Clear(); }
 
         public void IssuePluginEvent(IntPtr callback, int eventID)
         {
