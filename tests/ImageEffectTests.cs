@@ -47,7 +47,7 @@ namespace TortaRix.Selfie.Tests
         }
 
         [Fact]
-        public void ColorCorrectionCurvesCopiesTheFrameWithoutASupportedShader()
+        public void ImageEffectsCopyTheFrameWithoutASupportedShader()
         {
             using (new EngineScene())
             {
@@ -58,13 +58,15 @@ namespace TortaRix.Selfie.Tests
                 Assert.Null(blit.material);
                 Assert.Null(blit.target);
 
-                // A build without the shader: the lookup by name finds none.
+                // A build without the shaders: the lookups by name find none, and no shader is assigned.
                 var dataPath = Application.dataPath;
                 Application.dataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
                 curves.simpleColorCorrectionCurvesShader = null;
+                EffectCamera(typeof(DistortEffect), typeof(SelectiveBackgroundBlur), typeof(BeautyFilter));
                 EngineLoop.RunFrames(1);
                 Application.dataPath = dataPath;
-                Assert.Null(Graphics.calls.Single().material);
+                Assert.Equal(4, Graphics.calls.Count(c => c.kind == "Blit"));
+                Assert.All(Graphics.calls, c => Assert.Null(c.material));
             }
         }
 
@@ -195,16 +197,11 @@ namespace TortaRix.Selfie.Tests
         }
 
         [Fact]
-        public void BeautyFilterCopiesTheFrameWhileTheFaceMeshOrItsShaderIsMissing()
+        public void BeautyFilterCopiesTheFrameWhileTheFaceMeshIsMissing()
         {
             using (new EngineScene(frames: ""))
             {
-                var beauty = Beauty(new GameObject("Face", typeof(FaceMeshLink)).GetComponent<FaceMeshLink>());
-                EngineLoop.RunFrames(1);
-                Assert.Null(Graphics.calls.Single().material);
-
-                beauty.faceMeshLink = null;
-                beauty.effectShader = null;
+                Beauty(new GameObject("Face", typeof(FaceMeshLink)).GetComponent<FaceMeshLink>());
                 EngineLoop.RunFrames(1);
                 Assert.Null(Graphics.calls.Single().material);
             }

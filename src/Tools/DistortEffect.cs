@@ -195,6 +195,8 @@ namespace TortaRix.Selfie.Tools
             if (distortShader == null)
             {
                 Debug.Log("Distort shader was not defined");
+                // The frame is copied through unchanged, so it is not lost.
+                Graphics.Blit(src, dest);
                 return;
             }
 

@@ -76,6 +76,13 @@ namespace TortaRix.Selfie.Tools
 		[ImageEffectOpaque]
 		private void OnRenderImage(RenderTexture source, RenderTexture destination)
 		{
+			// A missing or unsupported effect or mask shader passes the image through unchanged.
+			if (material == null || maskMaterial == null)
+			{
+				Graphics.Blit(source, destination);
+				return;
+			}
+
 			int width = source.width >> downsampleFactor;
 			int height = source.height >> downsampleFactor;
 
