@@ -7,7 +7,7 @@ namespace TortaRix.Selfie.Compression
         /// <summary>
         /// Two to the 32nd, 4294967296; the gzip footer stores input length modulo this.
         /// </summary>
-        internal const long FileLengthModulo = unchecked((long)1L << 32);
+        internal const long FileLengthModulo = 1L << 32;
 
         /// <summary>
         /// gzip header magic bytes, then the deflate method id. Xfl values go at header offset 8.

@@ -167,50 +167,50 @@ namespace TortaRix.Selfie.Tools
 			}
 			// The value is a shift count, not a divisor: 1 halves each side and 2 quarters it, so
 			// 1280 >> 2 gives 320.
-			int num = source.width >> this.maskDownsampleFactor;
-			int num2 = source.height >> this.maskDownsampleFactor;
+			int maskWidth = source.width >> this.maskDownsampleFactor;
+			int maskHeight = source.height >> this.maskDownsampleFactor;
 			this.material.SetFloat("_MaskExposure", this.maskExposure);
 			this.material.SetFloat("_MaskContrastBoost", this.maskContrastBoost);
 			this.material.SetFloat("_CorrectionExposure", this.correctionExposure);
 			this.material.SetFloat("_CorrectionSaturation", this.correctionSaturation);
 			this.material.SetFloat("_Intensity", this.intensity);
-			RenderTexture temporary = RenderTexture.GetTemporary(num, num2, 0, RenderTextureFormat.ARGB32);
-			RenderTexture temporary2 = RenderTexture.GetTemporary(num, num2, 0, RenderTextureFormat.ARGB32);
-			RenderTexture renderTexture = destination;
+			RenderTexture blurTexture = RenderTexture.GetTemporary(maskWidth, maskHeight, 0, RenderTextureFormat.ARGB32);
+			RenderTexture maskTexture = RenderTexture.GetTemporary(maskWidth, maskHeight, 0, RenderTextureFormat.ARGB32);
+			RenderTexture correctionMask = destination;
 			// A null destination means the image goes to the screen. A screen-sized temporary then
 			// holds the correction mask.
 			if (destination == null)
 			{
-				renderTexture = RenderTexture.GetTemporary(Screen.width, Screen.height, 0, RenderTextureFormat.ARGB32);
+				correctionMask = RenderTexture.GetTemporary(Screen.width, Screen.height, 0, RenderTextureFormat.ARGB32);
 				if (Application.platform != RuntimePlatform.WindowsEditor)
 				{
 					Debug.LogWarning("destination == null! make sure that there is a destination buffer for better perf!");
 				}
 			}
-			renderTexture.DiscardContents();
-			Graphics.Blit(source, renderTexture, this.material, BeautyFilter.Passes.correctionMask);
-			this.Blur(new Vector2((float)num, (float)num2), renderTexture, temporary2, temporary);
+			correctionMask.DiscardContents();
+			Graphics.Blit(source, correctionMask, this.material, BeautyFilter.Passes.correctionMask);
+			this.Blur(new Vector2(maskWidth, maskHeight), correctionMask, maskTexture, blurTexture);
 			// The frequency separation pass reads both the mask and its blurred copy.
-			this.material.SetTexture("_Mask", renderTexture);
-			this.material.SetTexture("_BlurTexture", temporary);
-			temporary2.DiscardContents();
-			Graphics.Blit(renderTexture, temporary2, this.material, BeautyFilter.Passes.maskFrequencySeparation);
-			// temporary2 is both source and target here. This is valid because the horizontal pass
-			// writes only to temporary.
-			this.Blur(new Vector2((float)num, (float)num2), temporary2, temporary, temporary2);
-			this.material.SetTexture("_Mask", temporary2);
+			this.material.SetTexture("_Mask", correctionMask);
+			this.material.SetTexture("_BlurTexture", blurTexture);
+			maskTexture.DiscardContents();
+			Graphics.Blit(correctionMask, maskTexture, this.material, BeautyFilter.Passes.maskFrequencySeparation);
+			// maskTexture is both source and target here. This is valid because the horizontal pass
+			// writes only to blurTexture.
+			this.Blur(new Vector2(maskWidth, maskHeight), maskTexture, blurTexture, maskTexture);
+			this.material.SetTexture("_Mask", maskTexture);
 			if (destination != null)
 			{
 				destination.DiscardContents();
 			}
 			Graphics.Blit(source, destination, this.material, BeautyFilter.Passes.combine);
 			// Release only the texture allocated above; the caller owns destination.
-			if (destination != renderTexture)
+			if (destination != correctionMask)
 			{
-				RenderTexture.ReleaseTemporary(renderTexture);
+				RenderTexture.ReleaseTemporary(correctionMask);
 			}
-			RenderTexture.ReleaseTemporary(temporary2);
-			RenderTexture.ReleaseTemporary(temporary);
+			RenderTexture.ReleaseTemporary(maskTexture);
+			RenderTexture.ReleaseTemporary(blurTexture);
 		}
 	}
 }

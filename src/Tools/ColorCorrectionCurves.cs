@@ -96,29 +96,29 @@ namespace TortaRix.Selfie.Tools
 			// rows instead.
 			if (this.mode == ColorCorrectionCurves.ColorCorrectionMode.Color && this.redChannel != null && this.greenChannel != null && this.blueChannel != null)
 			{
-				// The step is about 1/255, giving columns floor(num * 255) = 0..255. Curve outputs
+				// The step is about 1/255, giving columns floor(level * 255) = 0..255. Curve outputs
 				// are clamped to 0..1.
-				for (float num = 0f; num <= 1f; num += 0.003921569f)
+				for (float level = 0f; level <= 1f; level += 0.003921569f)
 				{
-					float num2 = Mathf.Clamp(this.redChannel.Evaluate(num), 0f, 1f);
-					float num3 = Mathf.Clamp(this.greenChannel.Evaluate(num), 0f, 1f);
-					float num4 = Mathf.Clamp(this.blueChannel.Evaluate(num), 0f, 1f);
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 0, new Color(num2, num2, num2));
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 1, new Color(num3, num3, num3));
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 2, new Color(num4, num4, num4));
+					float red = Mathf.Clamp(this.redChannel.Evaluate(level), 0f, 1f);
+					float green = Mathf.Clamp(this.greenChannel.Evaluate(level), 0f, 1f);
+					float blue = Mathf.Clamp(this.blueChannel.Evaluate(level), 0f, 1f);
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 0, new Color(red, red, red));
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 1, new Color(green, green, green));
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 2, new Color(blue, blue, blue));
 				}
 				this.rgbChannelTex.Apply();
 			}
 			else if (this.valueChannel != null)
 			{
 				// Monochromatic mode writes the same value into all three rows.
-				for (float num = 0f; num <= 1f; num += 0.003921569f)
+				for (float level = 0f; level <= 1f; level += 0.003921569f)
 				{
-					float num2 = Mathf.Clamp(this.valueChannel.Evaluate(num), 0f, 1f);
-					Color white = new Color(num2, num2, num2);
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 0, white);
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 1, white);
-					this.rgbChannelTex.SetPixel((int)Mathf.Floor(num * 255f), 2, white);
+					float value = Mathf.Clamp(this.valueChannel.Evaluate(level), 0f, 1f);
+					Color grey = new Color(value, value, value);
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 0, grey);
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 1, grey);
+					this.rgbChannelTex.SetPixel((int)Mathf.Floor(level * 255f), 2, grey);
 				}
 				this.rgbChannelTex.Apply();
 			}
