@@ -245,10 +245,10 @@ namespace TortaRix.Selfie.Tools
                 if (vIndex < normals.Length)
                 {
                     var normal = normals[m_VertexSamples[i]];
-                    var v3 = Vector3.Scale(normal, s_NormalSampleScale);
+                    var scaledNormal = Vector3.Scale(normal, s_NormalSampleScale);
                     // Adding -forward biases every normal toward the camera before normalizing.
-                    var newVec3 = -Vector3.forward + v3;
-                    var newNorm = newVec3.normalized;
+                    var biasedNormal = -Vector3.forward + scaledNormal;
+                    var newNorm = biasedNormal.normalized;
 
                     m_UvCoords[i] = uvs[m_VertexSamples[i]];
                     var color = Color.white;

@@ -181,13 +181,13 @@ namespace TortaRix.Selfie.Tools
 
                 // The cross product is left unnormalized, so larger triangles contribute more to
                 // each shared vertex normal.
-                var tmpNormal = Vector3.Cross(
+                var triangleNormal = Vector3.Cross(
                     mMeshVertices[idx2] - mMeshVertices[idx1],
                     mMeshVertices[idx3] - mMeshVertices[idx1]);
 
-                mMeshNormals[idx1] += tmpNormal;
-                mMeshNormals[idx2] += tmpNormal;
-                mMeshNormals[idx3] += tmpNormal;
+                mMeshNormals[idx1] += triangleNormal;
+                mMeshNormals[idx2] += triangleNormal;
+                mMeshNormals[idx3] += triangleNormal;
             }
 
             for (var i = 0;

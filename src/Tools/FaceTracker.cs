@@ -105,14 +105,14 @@ namespace TortaRix.Selfie.Tools
         /// Static although the property is per instance, so a source survives a destroyed tracker
         /// unless OnDestroy releases it first.
         /// </summary>
-        private static ITrackingSource m_TrackingSource = null;
+        private static ITrackingSource s_TrackingSource = null;
         internal ITrackingSource trackingSource
         {
             get
             {
                 // No source is created before initialization succeeds, so Update returns early
                 // until the native engine is ready.
-                if (m_TrackingSource == null && m_Initialized)
+                if (s_TrackingSource == null && m_Initialized)
                 {
                     int fps = 30;
                     // Windows uses Unity's webcam at 1024x768; other platforms use the native
@@ -120,29 +120,29 @@ namespace TortaRix.Selfie.Tools
                     // 30 fps.
                     if (Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.WindowsPlayer)
                     {
-                        m_TrackingSource = new UnityWebCamTracking(1024, 768, fps);
+                        s_TrackingSource = new UnityWebCamTracking(1024, 768, fps);
                     }
                     else if(DeviceInfo.isHighPerformanceDevice)
                     {
-                        m_TrackingSource = new NativeWebCamTracking(1280, 720, fps);
+                        s_TrackingSource = new NativeWebCamTracking(1280, 720, fps);
                     }
                     else
                     {
-                        m_TrackingSource = new NativeWebCamTracking(640, 480, fps);
+                        s_TrackingSource = new NativeWebCamTracking(640, 480, fps);
                     }
                 }
-                return m_TrackingSource;
+                return s_TrackingSource;
             }
             set
             {
                 // Assigning a new source releases the old one first, so the camera is never left
                 // held by a dropped reference.
-                if (m_TrackingSource != null)
+                if (s_TrackingSource != null)
                 {
-                    m_TrackingSource.Release();
-                    m_TrackingSource = null;
+                    s_TrackingSource.Release();
+                    s_TrackingSource = null;
                 }
-                m_TrackingSource = value;
+                s_TrackingSource = value;
             }
         }
         private TrackerStatus m_TrackerStatus = TrackerStatus.Off;
@@ -327,9 +327,9 @@ namespace TortaRix.Selfie.Tools
             get { return m_Paused; }
             set
             {
-                if(m_TrackingSource != null)
+                if(s_TrackingSource != null)
                 {
-                    m_TrackingSource.paused = value;
+                    s_TrackingSource.paused = value;
                 }
                 // Pausing also freezes global time via Time.timeScale, affecting every time-scaled
                 // system in the scene, not just tracking.
@@ -351,10 +351,10 @@ namespace TortaRix.Selfie.Tools
             // the application is closing.
             s_FaceTracker = null;
 
-            if (m_TrackingSource != null)
+            if (s_TrackingSource != null)
             {
-                m_TrackingSource.Release();
-                m_TrackingSource = null;
+                s_TrackingSource.Release();
+                s_TrackingSource = null;
             }
         }
 

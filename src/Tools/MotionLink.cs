@@ -92,11 +92,11 @@ namespace TortaRix.Selfie.Tools
             m_TrackerEulerAngles.x = FaceTracker.instance.rotation.x;
             m_TrackerEulerAngles.y = -FaceTracker.instance.rotation.y;
             m_TrackerEulerAngles.z = -FaceTracker.instance.rotation.z;
-            Vector3 v = GetWorldPosition(tracker.faceMesh, motionParent, m_TrackerPosition, Quaternion.Euler(m_TrackerEulerAngles));
+            Vector3 worldPosition = GetWorldPosition(tracker.faceMesh, motionParent, m_TrackerPosition, Quaternion.Euler(m_TrackerEulerAngles));
 
             if (linkPositionX)
             {
-                m_TargetPosition.x = v.x;
+                m_TargetPosition.x = worldPosition.x;
             }
             else
             {
@@ -104,7 +104,7 @@ namespace TortaRix.Selfie.Tools
             }
             if (linkPositionY)
             {
-                m_TargetPosition.y = v.y;
+                m_TargetPosition.y = worldPosition.y;
             }
             else
             {
@@ -112,7 +112,7 @@ namespace TortaRix.Selfie.Tools
             }
             if (linkPositionZ)
             {
-                m_TargetPosition.z = v.z;
+                m_TargetPosition.z = worldPosition.z;
             }
             else
             {

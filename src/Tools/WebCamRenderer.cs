@@ -31,7 +31,7 @@ namespace TortaRix.Selfie.Tools
         static System.IntPtr s_TextureUpdatePtr = System.IntPtr.Zero;
         static List<WebCamRenderer> s_activeWebCamRenderers = new List<WebCamRenderer>();
 
-        bool s_IsMetal;
+        bool m_IsMetal;
 
         /// <summary>
         /// Created on first use. Stays null if the shader can't be found, and callers check for
@@ -96,7 +96,7 @@ namespace TortaRix.Selfie.Tools
                         // updated before it is sampled.
                         if (s_TextureUpdatePtr != System.IntPtr.Zero)
                         {
-                            m_TrackerTextureBlitBuffer.IssuePluginEvent(s_TextureUpdatePtr, s_IsMetal ? (int)FaceTracker.RenderEvent.UpdateTextureBegin_Metal : (int)FaceTracker.RenderEvent.UpdateTextureBegin);
+                            m_TrackerTextureBlitBuffer.IssuePluginEvent(s_TextureUpdatePtr, m_IsMetal ? (int)FaceTracker.RenderEvent.UpdateTextureBegin_Metal : (int)FaceTracker.RenderEvent.UpdateTextureBegin);
                         }
 
                         m_TrackerTextureBlitBuffer.Blit(m_TrackerTexture, BuiltinRenderTextureType.CameraTarget, material);
@@ -123,7 +123,7 @@ namespace TortaRix.Selfie.Tools
                 m_Camera.clearFlags = CameraClearFlags.Color;
                 m_Camera.cullingMask = 0;
             }
-            s_IsMetal = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Metal;
+            m_IsMetal = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Metal;
         }
 
         void OnEnable()
