@@ -11,7 +11,7 @@ namespace TortaRix.Selfie.Tools
 		private const int CURVE_TEXTURE_RESOLUTION = 64;
 		public Texture2D CurveTexture { get; private set; }
 		public Transform DirectionTarget;
-		[Range(-2f, 2f)]public float Strength = 0.0f;
+		[Range(-MAX_STRENGTH, MAX_STRENGTH)]public float Strength = 0.0f;
 		[Range(-10f, 10f)]public float Radius = 1f;
 		[Range(0f, 1f)]public float DirectionStrength = 0.0f;
 		public AnimationCurve DistortCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
